@@ -1,0 +1,9 @@
+namespace Caldenia.NewUpdater.Core
+{
+    public enum ResumeAction
+    {
+        Append,
+        Restart,
+        AlreadyComplete
+    }
+}
