@@ -197,7 +197,7 @@ namespace Caldenia.NewUpdater.App
         pendingOutcome = outcome;
         return;
       }
-      if (outcome.Kind == UpdateOutcomeKind.NoUpdate)
+      if (outcome.Kind == UpdateOutcomeKind.UpToDate)
       {
         LaunchClientAndClose();
         return;

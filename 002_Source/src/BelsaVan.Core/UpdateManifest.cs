@@ -40,7 +40,7 @@ namespace Caldenia.NewUpdater.Core {
             return new UpdateManifest(version, files, ArchivedFiles.Parse(document), text);
         }
 
-        private static ManifestFile ParseFile(string rawPath, string value) {
+        internal static ManifestFile ParseFile(string rawPath, string value) {
             string path = RelativePath.Normalize(rawPath);
             if (!RelativePath.IsSafe(path)) {
                 throw new InvalidManifestException("Guncelleme listesinde guvensiz yol: " + rawPath);

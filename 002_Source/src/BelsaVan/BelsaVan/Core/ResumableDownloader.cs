@@ -113,8 +113,8 @@ namespace Caldenia.NewUpdater.Core
         private static void Write(HttpWebResponse response, string partPath, ResumeAction action,
             long existing, Action<long> progress)
         {
-            FileMode mode = action == ResumeAction.Continue ? FileMode.Append : FileMode.Create;
-            long written = action == ResumeAction.Continue ? existing : 0;
+            FileMode mode = action == ResumeAction.Append ? FileMode.Append : FileMode.Create;
+            long written = action == ResumeAction.Append ? existing : 0;
 
             using (Stream stream = response.GetResponseStream())
             using (var file = new FileStream(partPath, mode, FileAccess.Write, FileShare.None))

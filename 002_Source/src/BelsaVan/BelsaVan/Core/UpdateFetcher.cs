@@ -147,7 +147,7 @@ namespace Caldenia.NewUpdater.Core
             }
         }
 
-        private static bool MoveIfValid(string part, string target, string expectedIdentity)
+        internal static bool MoveIfValid(string part, string target, string expectedIdentity)
         {
             if (FileIdentity.OfFile(part) != expectedIdentity)
             {
