@@ -330,4 +330,55 @@ namespace Caldenia.NewUpdater.App
       }
     }
   }
+
+  internal static class Program
+  {
+    private const string PreviewArgument = "--preview";
+    private const string LaunchOptionsArgument = "--launch-options";
+
+    [STAThread]
+    private static void Main(string[] args)
+    {
+      ModernTls.Enable();
+      Application.EnableVisualStyles();
+      Application.SetCompatibleTextRenderingDefault(false);
+      if (!LaunchGuard.IsStartedByLauncher(args))
+      {
+        MessageBox.Show(LaunchGuard.DirectStartMessage, LaunchGuard.DirectStartTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
+        return;
+      }
+
+      string installDirectory = Path.GetDirectoryName(typeof(Program).Assembly.Location);
+      UpdaterSettings settings = UpdaterSettings.Load(installDirectory);
+      bool acquired;
+      using (new System.Threading.Mutex(true, settings.UpdaterMutex, out acquired))
+      {
+        if (acquired)
+        {
+          Application.Run(CreateWindow(installDirectory, settings, args));
+        }
+      }
+    }
+
+    /// <summary>The window that the arguments ask for: the updater, its preview, or the launch options first.</summary>
+    internal static MainForm CreateWindow(string installDirectory, UpdaterSettings settings, string[] args)
+    {
+      UpdateLog log = new UpdateLog(installDirectory);
+      ShortcutMaintenance.Run(installDirectory, log);
+      UpdaterContext context = new UpdaterContext(installDirectory, settings, log);
+      if (Array.IndexOf(args, PreviewArgument) >= 0)
+      {
+        MainForm preview = new MainForm(context, false);
+        preview.ShowPreview();
+        return preview;
+      }
+      if (Array.IndexOf(args, LaunchOptionsArgument) >= 0)
+      {
+        MainForm options = new MainForm(context, false);
+        options.ShowLaunchOptionsBeforeCheck();
+        return options;
+      }
+      return new MainForm(context);
+    }
+  }
 }

@@ -38,7 +38,8 @@ namespace Caldenia.NewUpdater.Core
                 || exception is IOException
                 || exception is UnauthorizedAccessException
                 || exception is TargetInvocationException
-                || exception is MemberAccessException)
+                || exception is MemberAccessException
+                || exception is NotImplementedException)
             {
                 log.Write("Shortcut", "Kisayol duzeltilemedi: " + exception.Message);
             }
