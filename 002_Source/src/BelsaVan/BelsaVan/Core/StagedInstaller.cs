@@ -76,7 +76,8 @@ namespace Caldenia.NewUpdater.Core
             {
                 string rel = Path.GetFullPath(file).Substring(root.Length);
                 bool isManifest = rel.Equals(manifestName, StringComparison.OrdinalIgnoreCase);
-                bool isPartial = rel.EndsWith(".part", StringComparison.OrdinalIgnoreCase);
+                bool isPartial = rel.EndsWith(".part", StringComparison.OrdinalIgnoreCase)
+                    || rel.EndsWith(".part" + ResumeFingerprint.Suffix, StringComparison.OrdinalIgnoreCase);
                 bool isAfterScript = rel.Equals("caldenia-after-update.ini", StringComparison.OrdinalIgnoreCase);
                 if (!isManifest && !isPartial && !isAfterScript)
                 {
