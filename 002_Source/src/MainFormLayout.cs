@@ -27,8 +27,9 @@ namespace Caldenia.NewUpdater.App
 
       view.Card.Bounds = new Rectangle(24, 76, 512, 236);
       Place(view.CardTitle, 20, 14, 300, 20, UpdaterTheme.Small, UpdaterTheme.TextMuted);
-      Place(view.Status, 20, 36, 380, 30, UpdaterTheme.Status, UpdaterTheme.Text);
-      Place(view.Percent, 400, 36, 92, 30, UpdaterTheme.Status, UpdaterTheme.Text);
+      Place(view.Percent, 380, 8, 112, 28, UpdaterTheme.Status, UpdaterTheme.Text);
+      Place(view.Status, 20, 36, CardInner, 30, UpdaterTheme.Status, UpdaterTheme.Text);
+      view.Status.AutoEllipsis = true;
       view.Percent.TextAlign = ContentAlignment.TopRight;
       Place(view.FileName, 20, 74, 380, 20, UpdaterTheme.Small, UpdaterTheme.TextMuted);
       view.FileName.AutoEllipsis = true;

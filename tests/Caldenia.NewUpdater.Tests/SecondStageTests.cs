@@ -11,10 +11,7 @@ namespace Caldenia.NewUpdater.Tests
     {
         private static int RunSecondStage(string install, string arguments)
         {
-            foreach (string file in new[] { "NewSecondStageUpdater.exe", "Caldenia.NewUpdater.Core.dll" })
-            {
-                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(install, file), true);
-            }
+            TestSupport.CopySecondStage(install);
             return TestSupport.Run("mono", "\"" + Path.Combine(install, "NewSecondStageUpdater.exe") + "\" " + arguments);
         }
 

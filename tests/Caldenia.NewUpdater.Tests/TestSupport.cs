@@ -179,6 +179,14 @@ namespace Caldenia.NewUpdater.Tests
             Run("ln", "-s Runtime/CaldeniaClient.exe \"" + Path.Combine(directory, "Runtime\\CaldeniaClient.exe") + "\"");
         }
 
+        public static void CopySecondStage(string install)
+        {
+            foreach (string file in new[] { "NewSecondStageUpdater.exe", "Caldenia.NewUpdater.Core.dll" })
+            {
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(install, file), true);
+            }
+        }
+
         public static string[] ClientLog(string directory)
         {
             string path = Path.Combine(directory, "client-standin.log");
