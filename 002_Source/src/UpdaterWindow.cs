@@ -92,6 +92,7 @@ namespace Caldenia.NewUpdater.App
   internal sealed class RoundedCard : Panel
   {
     private const int Radius = 12;
+    private readonly Image panel = BrandAssets.Panel();
     private bool isError;
 
     public RoundedCard()
@@ -121,6 +122,12 @@ namespace Caldenia.NewUpdater.App
         path.AddArc(bounds.X, bounds.Bottom - diameter, diameter, diameter, 90, 90);
         path.CloseFigure();
         e.Graphics.FillPath(fill, path);
+        if (panel != null)
+        {
+          e.Graphics.SetClip(path);
+          e.Graphics.DrawImage(panel, bounds);
+          e.Graphics.ResetClip();
+        }
         e.Graphics.DrawPath(border, path);
       }
       base.OnPaint(e);

@@ -216,7 +216,25 @@ namespace Caldenia.NewUpdater.Tests
             Assert.Equal("Toplam güncelleme · 3 / 8 dosya", view.TotalLabel.Text);
             Assert.Empty(mirror.Requests);
             Assert.False(File.Exists(Path.Combine(install, GraphicsLaunchPolicy.GraphicsModeFile)));
-            form.Close();
+            view.Close.PerformClick();
+            Assert.True(form.IsDisposed);
+        }
+
+        [Fact]
+        public void DevChannelChecksTheDevFolder()
+        {
+            MakeUpToDate();
+            mirror.Files["dev/version"] = mirror.Files["version"];
+            mirror.Files["dev/Game/a.txt"] = mirror.Files["Game/a.txt"];
+            TestSupport.Write(install, UpdateChannel.FileName, "[Update]\nChannel=Dev\n");
+            TestSupport.InstallClient(install);
+
+            MainForm form = Open();
+
+            Assert.EndsWith("(DEV - test sürümü)", form.Text);
+            Assert.True(TestSupport.WaitUntil(() => form.IsDisposed));
+            Assert.NotEmpty(mirror.RequestsFor("dev/version"));
+            Assert.Empty(mirror.RequestsFor("version"));
         }
 
         [Fact]
