@@ -63,10 +63,9 @@ namespace Caldenia.NewUpdater.Core
             {
                 return ExclusionOutcome.Failed;
             }
-            catch (Exception error) when (error is COMException || error is NotImplementedException
-                || error is PlatformNotSupportedException || error is TypeInitializationException)
+            catch (Exception error) when (error is COMException || error is NotImplementedException)
             {
-                // No WMI service, or none at all (Mono).
+                // No WMI service, or no WMI at all (Mono).
                 return ExclusionOutcome.Unavailable;
             }
         }

@@ -107,7 +107,7 @@ namespace Caldenia.NewUpdater.SecondStage
             {
                 return process.MainModule.FileName;
             }
-            catch (Exception error) when (error is Win32Exception || error is InvalidOperationException || error is NotSupportedException)
+            catch (Exception error) when (error is Win32Exception || error is InvalidOperationException)
             {
                 return null;
             }
