@@ -4,13 +4,11 @@ using System.Collections.Generic;
 namespace Caldenia.NewUpdater.Core {
     /// <summary>Bir dosyanın sunucudaki sıkıştırılmış (.lzma) nesnesi: kimliği ve boyutu.</summary>
     public sealed class ArchivedFile {
-        public ArchivedFile(string path, string identity, int sizeKb) {
-            Path = path;
+        public ArchivedFile(string identity, int sizeKb) {
             Identity = identity;
             SizeKb = sizeKb;
         }
 
-        public string Path { get; }
         public string Identity { get; }
         public int SizeKb { get; }
     }
@@ -26,7 +24,7 @@ namespace Caldenia.NewUpdater.Core {
             Dictionary<string, ArchivedFile> archives = new Dictionary<string, ArchivedFile>(StringComparer.OrdinalIgnoreCase);
             foreach (KeyValuePair<string, string> entry in document.Entries(Section)) {
                 ManifestFile file = UpdateManifest.ParseFile(entry.Key, entry.Value);
-                archives[file.Path] = new ArchivedFile(file.Path, file.Identity, file.SizeKb);
+                archives[file.Path] = new ArchivedFile(file.Identity, file.SizeKb);
             }
             return archives;
         }
