@@ -260,7 +260,7 @@ namespace Caldenia.NewUpdater.App
       view.Percent.Text = string.Empty;
       view.Detail.Text = FailureText.Detail(error, "Ayrıntı: newupdater.log");
       MainFormLayout.SetDetailAsParagraph(this, view, true);
-      view.Progress.IsIndeterminate = false;
+      view.Progress.IsIndeterminate = view.TotalProgress.IsIndeterminate = false;
       view.Progress.Visible = false;
       ShowButtons(true);
       view.OpenAnyway.Enabled = context.IsClientInstalled;

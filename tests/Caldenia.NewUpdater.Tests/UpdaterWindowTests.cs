@@ -126,6 +126,7 @@ namespace Caldenia.NewUpdater.Tests
 
             Assert.True(TestSupport.WaitUntil(() => view.Retry.Visible));
             Assert.True(view.Card.IsError);
+            Assert.False(view.TotalProgress.IsIndeterminate);
             Assert.StartsWith("Caldenia guncelleme sunucusu su anda cevap veremiyor.", view.Status.Text);
             Assert.StartsWith("Cozum icin sirasiyla deneyin:" + Environment.NewLine + "1) 10-15 dakika", view.Detail.Text);
             Assert.EndsWith(Environment.NewLine + "Hata kodu: HTTP 503  -  Cloudflare Ray: 77aa-IST", view.Detail.Text);
