@@ -10,7 +10,7 @@ port=${MIRROR_PORT:-8765}
 
 dotnet build "$root/Caldenia.slnx" -nologo -v q
 mkdir -p "$install"
-cp -r "$root/002_Source/src/bin/Debug/net48/." "$install/"
+cp -r "$root/src/NewUpdater.App/bin/Debug/net48/." "$install/"
 # Mono starts Runtime\CaldeniaClient.exe as Runtime/CaldeniaClient.exe; File.Exists looks for the
 # file of that whole name, so a link of that name points at the stand-in.
 mkdir -p "$install/Runtime"
