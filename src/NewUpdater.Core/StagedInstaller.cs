@@ -78,7 +78,7 @@ namespace Caldenia.NewUpdater.Core
                 bool isManifest = rel.Equals(manifestName, StringComparison.OrdinalIgnoreCase);
                 bool isPartial = rel.EndsWith(".part", StringComparison.OrdinalIgnoreCase)
                     || rel.EndsWith(".part" + ResumeFingerprint.Suffix, StringComparison.OrdinalIgnoreCase);
-                bool isAfterScript = rel.Equals("caldenia-after-update.ini", StringComparison.OrdinalIgnoreCase);
+                bool isAfterScript = rel.Equals(UpdateScript.StagedAfterFileName, StringComparison.OrdinalIgnoreCase);
                 if (!isManifest && !isPartial && !isAfterScript)
                 {
                     result.Add(rel);
@@ -107,7 +107,7 @@ namespace Caldenia.NewUpdater.Core
 
         private static ScriptResult RunAfterScript(string stagingDirectory, string installDirectory)
         {
-            string script = Path.Combine(stagingDirectory, "caldenia-after-update.ini");
+            string script = Path.Combine(stagingDirectory, UpdateScript.StagedAfterFileName);
             if (!File.Exists(script))
             {
                 return new ScriptResult();

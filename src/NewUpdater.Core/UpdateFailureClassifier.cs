@@ -104,7 +104,7 @@ namespace Caldenia.NewUpdater.Core
             {
                 return UpdateFailureKind.SecurityCheck;
             }
-            if (status == 404)
+            if (response.StatusCode == HttpStatusCode.NotFound)
             {
                 return UpdateFailureKind.ManifestNotFound;
             }
