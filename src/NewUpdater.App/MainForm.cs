@@ -57,8 +57,7 @@ namespace Caldenia.NewUpdater.App
         {
           if (args.Error != null)
           {
-            Exception error = args.Error;
-            ShowFailure(FailureText.Summary(error), error);
+            ShowFailure(FailureText.Summary(args.Error), args.Error);
           }
           else
           {
@@ -174,13 +173,11 @@ namespace Caldenia.NewUpdater.App
       view.FileName.Text = state.Path;
       view.Progress.IsIndeterminate = view.TotalProgress.IsIndeterminate = false;
 
-      double declaredFraction = state.FileFraction;
-      double totalFraction = state.TotalFraction;
-      view.Progress.Fraction = declaredFraction;
-      view.TotalProgress.Fraction = totalFraction;
+      view.Progress.Fraction = state.FileFraction;
+      view.TotalProgress.Fraction = state.TotalFraction;
 
-      view.Percent.Text = "%" + ((int)(declaredFraction * 100.0)).ToString();
-      view.TotalPercent.Text = "%" + ((int)(totalFraction * 100.0)).ToString();
+      view.Percent.Text = "%" + ((int)(state.FileFraction * 100.0)).ToString();
+      view.TotalPercent.Text = "%" + ((int)(state.TotalFraction * 100.0)).ToString();
       view.TotalLabel.Text = "Toplam güncelleme · " + state.FileIndex.ToString() + " / "
         + state.FileCount.ToString() + " dosya";
       view.Detail.Text = (state.DownloadedBytes / BytesPerMb).ToString("0.0", CultureInfo.GetCultureInfo("tr-TR")) + " MB indirildi";

@@ -8,9 +8,6 @@ namespace Caldenia.NewUpdater.Core
     /// </summary>
     public static class ModernTls
     {
-        private const SecurityProtocolType Tls11 = SecurityProtocolType.Tls11;
-        private const SecurityProtocolType Tls12 = SecurityProtocolType.Tls12;
-
         public static void Enable()
         {
             try

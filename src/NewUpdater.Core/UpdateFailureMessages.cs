@@ -193,7 +193,7 @@ namespace Caldenia.NewUpdater.Core
                 lines.Add((step + 1) + ") " + steps[step]);
             }
 
-            return string.Join(Environment.NewLine, lines.ToArray());
+            return string.Join(Environment.NewLine, lines);
         }
     }
 }

@@ -23,7 +23,7 @@ namespace Caldenia.NewUpdater.Core {
         }
 
         public string FileUrl(string normalizedPath, string cacheKey) {
-            string escaped = string.Join("/", normalizedPath.Split('/').Select(Uri.EscapeDataString).ToArray());
+            string escaped = string.Join("/", normalizedPath.Split('/').Select(Uri.EscapeDataString));
             return Url + escaped + (string.IsNullOrEmpty(cacheKey) ? string.Empty : "?v=" + Uri.EscapeDataString(cacheKey));
         }
     }

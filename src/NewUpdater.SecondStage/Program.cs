@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Threading;
 using Caldenia.NewUpdater.Core;
 using Caldenia.NewUpdater.Core.Scripts;
@@ -50,7 +49,7 @@ namespace Caldenia.NewUpdater.SecondStage
 
                 log.Write("SecondStage", "Kuruldu: " + result.InstalledCount + " dosya, kaldirilan: " + result.RemovedFiles.Count);
                 if (result.FailedRemovals.Count > 0)
-                    log.Write("SecondStage", "Silinemeyen eski dosyalar: " + string.Join(", ", result.FailedRemovals.ToArray()));
+                    log.Write("SecondStage", "Silinemeyen eski dosyalar: " + string.Join(", ", result.FailedRemovals));
 
                 ScriptLog.Write(result.AfterScript, message => log.Write("AfterUpdate", message));
                 return true;
