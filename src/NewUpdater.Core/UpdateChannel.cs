@@ -30,13 +30,13 @@ namespace Caldenia.NewUpdater.Core
         public static bool ReadIsDev(string installRoot)
         {
             string preferred = Path.Combine(installRoot, StateFolder, FileName);
-            string legacy = File.Exists(preferred)
+            string path = File.Exists(preferred)
                 ? preferred
                 : Path.Combine(installRoot, FileName);
             try
             {
-                return File.Exists(legacy)
-                    && IsDev(IniDocument.Parse(File.ReadAllText(legacy)));
+                return File.Exists(path)
+                    && IsDev(IniDocument.Parse(File.ReadAllText(path)));
             }
             catch (IOException)
             {

@@ -6,7 +6,7 @@ namespace Caldenia.NewUpdater.Core {
     /// <summary>
     /// Yeni Caldenia güncelleme listesi ("version" dosyası).
     /// Yayınlanmış listenin aynı dosyasını okur: [CaldeniaClient] Version ortak
-    /// alan, [FileVersions] yolluyolMD5='md5,boyutKB' satırları.
+    /// alan, [FileVersions] yol='md5,boyutKB' satırları.
     /// </summary>
     public sealed class UpdateManifest {
         public const string VersionSection = "CaldeniaClient";
