@@ -1,10 +1,8 @@
 using System;
 using System.ComponentModel;
 using System.Diagnostics;
-using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.Windows.Forms;
-using System.Windows.Forms.VisualStyles;
 using Caldenia.NewUpdater.Core;
 
 namespace Caldenia.NewUpdater.App

@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Windows.Forms;
-using Caldenia.NewUpdater.Core;
 
 namespace Caldenia.NewUpdater.App
 {

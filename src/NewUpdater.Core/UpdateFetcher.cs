@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Threading;
-using Caldenia.NewUpdater.Core.Scripts;
 
 namespace Caldenia.NewUpdater.Core
 {
