@@ -178,13 +178,18 @@ namespace Caldenia.NewUpdater.Tests
             mirror.Manifest("2", "a.txt");
             mirror.Text("update.ini", "[BeforeUpdate.Rename]\nold.txt=Game/renamed.txt\n"
                 + "[BeforeUpdate.Delete]\nnewupdater.ini=\n../outside.txt=\n"
+                + "[BeforeUpdate.DeleteFolderIfEmpty]\nGame/Library=\n"
                 + "[AfterUpdate.DeleteFolder]\nGame/Old=\n");
             mirror.Text("preupdateexec", "[Delete]\nlegacy.txt=\n");
             TestSupport.Write(install, "old.txt", "renamed");
             TestSupport.Write(install, "legacy.txt", "kept");
+            Directory.CreateDirectory(Path.Combine(install, "Game/Library/Saved Games"));
+            Directory.CreateDirectory(Path.Combine(install, "Game/Library/Old"));
 
             Assert.Equal(UpdateOutcomeKind.Staged, Run(install).Kind);
 
+            Assert.True(Directory.Exists(Path.Combine(install, "Game/Library/Saved Games")));
+            Assert.False(Directory.Exists(Path.Combine(install, "Game/Library/Old")));
             Assert.Equal("renamed", File.ReadAllText(Path.Combine(install, "Game/renamed.txt")));
             Assert.True(File.Exists(Path.Combine(install, "newupdater.ini")));
             Assert.True(File.Exists(Path.Combine(install, "legacy.txt")));

@@ -54,7 +54,7 @@ namespace Caldenia.NewUpdater.Core.Scripts {
                     DeleteFolder(source, step.Source, true);
                     break;
                 case ScriptAction.DeleteFolderIfEmpty:
-                    DeleteFolderIfEmpty(source);
+                    DeleteFolderIfEmpty(source, step.Source);
                     break;
                 case ScriptAction.CreateFolder:
                     Directory.CreateDirectory(source);
@@ -132,9 +132,9 @@ namespace Caldenia.NewUpdater.Core.Scripts {
             }
         }
 
-        private static void DeleteFolderIfEmpty(string path) {
+        private static void DeleteFolderIfEmpty(string path, string relative) {
             if (Directory.Exists(path) && Directory.GetFiles(path, "*", SearchOption.AllDirectories).Length == 0) {
-                Directory.Delete(path, true);
+                DeleteFolder(path, relative, false);
             }
         }
     }
