@@ -31,6 +31,7 @@ namespace Caldenia.NewUpdater.Core
             }
             catch (Exception error) when (ScriptFetcher.IsNotFound(error))
             {
+                (error as System.Net.WebException)?.Response?.Close();
                 if (File.Exists(packed))
                 {
                     File.Delete(packed);

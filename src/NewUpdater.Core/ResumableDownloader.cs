@@ -45,6 +45,7 @@ namespace Caldenia.NewUpdater.Core
                 if (response != null
                     && ResumeDecision.For((int)response.StatusCode, existing) == ResumeAction.AlreadyComplete)
                 {
+                    response.Close();
                     if (progress != null)
                     {
                         progress(existing);

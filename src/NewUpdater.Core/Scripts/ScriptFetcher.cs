@@ -49,6 +49,7 @@ namespace Caldenia.NewUpdater.Core.Scripts {
                 try {
                     return transport.GetText(mirror, mirror.Url + name + "?t=" + DateTime.UtcNow.Ticks);
                 } catch (Exception error) when (IsNotFound(error)) {
+                    (error as WebException)?.Response?.Close();
                     return null;
                 } catch (Exception error) when (!(error is OutOfMemoryException)) {
                     lastError = error;
