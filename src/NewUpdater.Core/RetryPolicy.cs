@@ -66,6 +66,7 @@ namespace Caldenia.NewUpdater.Core
         public T Run<T>(IList<UpdateMirror> mirrors, Func<UpdateMirror, T> attempt, Action<int> sleep)
         {
             Exception last = null;
+            Exception serverError = null;
 
             for (int sweeps = 1; ; sweeps++)
             {
@@ -78,10 +79,11 @@ namespace Caldenia.NewUpdater.Core
                     catch (Exception error) when (!(error is OutOfMemoryException))
                     {
                         last = error;
+                        serverError = IsServerError(error) ? error : serverError;
                     }
                 }
 
-                int? delay = DelayAfter(sweeps, last);
+                int? delay = DelayAfter(sweeps, serverError ?? last);
                 if (delay == null)
                 {
                     throw new RetriesExhaustedException(sweeps, last);

@@ -132,6 +132,17 @@ namespace Caldenia.NewUpdater.Tests
         }
 
         [Fact]
+        public void KeepsTheServerErrorScheduleWhenALaterMirrorFailsOtherwise()
+        {
+            using (var broken = new TestMirror { Intercept = context => { TestMirror.Send(context, 503, new byte[0]); return true; } })
+            {
+                Assert.Equal(UpdateOutcomeKind.Failed, Run(TestSupport.InstallFolder(broken.Url, mirror.Url)).Kind);
+
+                Assert.Equal(4, broken.RequestsFor("version").Length);
+            }
+        }
+
+        [Fact]
         public void ReadsAListThatChangedDuringTheDownloadAgainOnce()
         {
             string install = TestSupport.InstallFolder(mirror.Url);
